@@ -12,6 +12,7 @@ using log4net;
 using log4net.Config;
 using Microsoft.Win32;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using IxneVia.Client.CommonUtils;
 using IxneVia.Client.CommonUtils.Logging;
 using Logger = log4net.ILog;
@@ -136,7 +137,7 @@ namespace IxneVia.Client.CrashHandler
                 {
                     expInfo.ExceptionLog.Status = eExceptionLogStatus.Sending;
                     File.WriteAllText(Path.Combine(expInfo.Path, "Crash.json"), expInfo.ExceptionLog.GetJson());
-                    SendExceptionLog(expInfo);
+                    cooldownInSec = SendExceptionLog(expInfo);
                     DeleteLogException(expInfo);
                     if (expInfo.ExceptionLog.IsUnique)
                     {
@@ -267,16 +268,16 @@ namespace IxneVia.Client.CrashHandler
                 // append 'GET' variables
                 if (null != extra && extra.Count > 0)
                 {
-                    JavaScriptArray extraArray = new JavaScriptArray();
+                    JArray extraArray = new JArray();
                     foreach (string key in extra.Keys)
                     {
-                        JavaScriptObject jObj = new JavaScriptObject();
+                        JObject jObj = new JObject();
                         jObj["Name"] = key;
                         jObj["value"] = extra[key];
                         extraArray.Add(jObj);
                     }
 
-                    string extraJsonArrayString = JavaScriptConvert.SerializeObject(extraArray);
+                    string extraJsonArrayString = JsonConvert.SerializeObject(extraArray);
 
                     url = url + @"&Extra=" + System.Web.HttpUtility.UrlEncode(System.Web.HttpUtility.UrlEncode(extraJsonArrayString));
                 }
@@ -287,6 +288,7 @@ namespace IxneVia.Client.CrashHandler
                 var response = (HttpWebResponse)(request.GetResponse());
 
                 mLog.DebugFormat("Analytics response status: {0}, message {1}", response.StatusCode, response.StatusDescription);
+                response.Close();
             }
             catch (Exception e)
             {
@@ -381,9 +383,13 @@ namespace IxneVia.Client.CrashHandler
                             reqStream.Write(buffer, 0, count);
                     }
 
-                    var uploadResult = sendWebRequest.GetResponse() as HttpWebResponse;
+                    HttpStatusCode uploadStatus;
+                    using (var uploadResult = sendWebRequest.GetResponse() as HttpWebResponse)
+                    {
+                        uploadStatus = uploadResult.StatusCode;
+                    }
 
-                    if (uploadResult.StatusCode == HttpStatusCode.OK)
+                    if (uploadStatus == HttpStatusCode.OK)
                     {
                         var reportFilesReq = WebRequest.Create(String.Format(k_LogFilesUrl, logExpResponse.LogExceptionId));
                         reportFilesReq.Method = "GET";
@@ -413,7 +419,7 @@ namespace IxneVia.Client.CrashHandler
                     }
                     else
                     {
-                        mLog.ErrorFormat("Error sending log files to " + logExpResponse.SendUrl + "Status: " + uploadResult.StatusCode);
+                        mLog.ErrorFormat("Error sending log files to " + logExpResponse.SendUrl + "Status: " + uploadStatus);
                     }
                 }
                 return k_MaxExceptionsToSendInARow;
@@ -473,7 +479,7 @@ namespace IxneVia.Client.CrashHandler
                 string json = File.ReadAllText(HelperCommonConfiguration.AlredySentCrashHashesFile);
 
                 var jsonSerializer = new JsonSerializer();
-                JsonReader jsonReader = new JsonReader(new StringReader(json));
+                JsonReader jsonReader = new JsonTextReader(new StringReader(json));
                 var alreadySentHashes = (Dictionary<string, List<string>>) jsonSerializer.Deserialize(jsonReader, typeof(Dictionary<string, List<string>>));
 
                 mLog.DebugFormat("Found {0} versions with {1} already sent hashes",
@@ -603,7 +609,26 @@ namespace IxneVia.Client.CrashHandler
 
             int otherProcessCount = processesByName.Count(x => x.Id != currentProcess.Id);
 
+            // Under Mono another instance goes by the runtime's name (mono-sgen), not this program's:
+            // find it by this program's file on the command lines of the runtime's processes.
+            string programFile = Path.GetFileName(Assembly.GetExecutingAssembly().Location);
+            string runtimeName = Path.GetFileNameWithoutExtension(currentProcess.MainModule.FileName);
+            otherProcessCount += Process.GetProcessesByName(runtimeName).Count(
+                x => x.Id != currentProcess.Id && IsCommandLineNaming(x.Id, programFile));
+
             return otherProcessCount > 0;
+        }
+
+        private static bool IsCommandLineNaming(int i_ProcessId, string i_File)
+        {
+            try
+            {
+                return File.ReadAllText("/proc/" + i_ProcessId + "/cmdline").Split('\0').Any(x => Path.GetFileName(x) == i_File);
+            }
+            catch
+            {
+                return false;
+            }
         }
     }
 }
