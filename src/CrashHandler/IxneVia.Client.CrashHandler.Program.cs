@@ -454,7 +454,7 @@ namespace IxneVia.Client.CrashHandler
         private static long dateTimeToServerTime(DateTime i_Date)
         {
             DateTime origin = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            return (long)(i_Date - origin).TotalMilliseconds;
+            return (long)(i_Date.ToUniversalTime() - origin).TotalMilliseconds;
         }
 
         private static void saveAlreadySentHashes(Dictionary<string, List<string>> i_AlreadySentHashes)
@@ -489,7 +489,7 @@ namespace IxneVia.Client.CrashHandler
             }
             catch (Exception ex)
             {
-                mLog.DebugFormat("Error loading already sent crash hashes file", ex);
+                mLog.Debug("Error loading already sent crash hashes file", ex);
                 return new Dictionary<string, List<string>>();
             }
         }

@@ -34,8 +34,11 @@ namespace IxneVia.Client.CrashHandler
           return;
 
         // Null args means no flags: the SDK starts with the built-in endpoint; if init fails the
-        // wrapper holds null.
-        using (var sentryClient = new SentryUtiliy.SentryWrapper(SentryUtiliy.CreateSentrySDK(null)))
+        // records stay for the next run.
+        var sentrySdk = SentryUtiliy.CreateSentrySDK(null);
+        if (sentrySdk == null)
+          return;
+        using (var sentryClient = new SentryUtiliy.SentryWrapper(sentrySdk))
         {
           
           sentryClient.AddGlobalScope();

@@ -131,9 +131,9 @@ namespace IxneVia.Client.Launcher
     {
       try
       {
-        // File.Copy does not overwrite, so a second call throws if the copy exists and falls back
-        // to writing an empty file.
-        File.Copy(LogHelper.LogFileLocation, TempLogFile);
+        // Overwrites the copy left by an earlier event or run; an empty file stands in only when
+        // the copy fails.
+        File.Copy(LogHelper.LogFileLocation, TempLogFile, true);
       }
       catch { File.WriteAllText(TempLogFile, ""); }
     }
