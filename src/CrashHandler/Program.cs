@@ -136,7 +136,7 @@ namespace IxneVia.Client.CrashHandler
                 try
                 {
                     expInfo.ExceptionLog.Status = eExceptionLogStatus.Sending;
-                    File.WriteAllText(Path.Combine(expInfo.Path, "Crash.json"), expInfo.ExceptionLog.GetJson());
+                    File.WriteAllText(Path.Combine(expInfo.Path, HelperCommonConfiguration.k_CrashMetadataFileName), expInfo.ExceptionLog.GetJson());
                     cooldownInSec = SendExceptionLog(expInfo);
                     DeleteLogException(expInfo);
                     if (expInfo.ExceptionLog.IsUnique)
@@ -155,7 +155,7 @@ namespace IxneVia.Client.CrashHandler
                     expInfo.ExceptionLog.Status = eExceptionLogStatus.Enriched;
                     expInfo.ExceptionLog.FailedCount++;
                     expInfo.ExceptionLog.LastSendAttempt = DateTime.Now;
-                    File.WriteAllText(Path.Combine(expInfo.Path, "Crash.json"), expInfo.ExceptionLog.GetJson());
+                    File.WriteAllText(Path.Combine(expInfo.Path, HelperCommonConfiguration.k_CrashMetadataFileName), expInfo.ExceptionLog.GetJson());
 
                     SafeSendAboutYourself(ex);
                     Environment.Exit(0);
@@ -447,7 +447,7 @@ namespace IxneVia.Client.CrashHandler
         private static DateTime serverTimeToDateTime(long i_Milliseconds)
         {
             DateTime origin = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-            var timeSpan = new TimeSpan(10000 * i_Milliseconds);
+            var timeSpan = new TimeSpan(TimeSpan.TicksPerMillisecond * i_Milliseconds);
             return origin.Add(timeSpan);
         }
 
@@ -568,7 +568,7 @@ namespace IxneVia.Client.CrashHandler
                 foreach (var crashDir in crashDirs)
                 {
                     mLog.DebugFormat("Found crash directory {0}", crashDir);
-                    string metaFile = Path.Combine(crashDir, "Crash.json");
+                    string metaFile = Path.Combine(crashDir, HelperCommonConfiguration.k_CrashMetadataFileName);
                     if (!File.Exists(metaFile))
                     {
                         mLog.DebugFormat("Cant Find metadata file {0}", metaFile);
