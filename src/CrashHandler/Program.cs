@@ -247,11 +247,11 @@ namespace IxneVia.Client.CrashHandler
 
             using (MD5 md5 = MD5.Create())
             {
-                byte[] hashVal = Encoding.ASCII.GetBytes(input);
-                byte[] ret = md5.ComputeHash(hashVal);
-                for (int i = 0; i < ret.Length; i++)
+                byte[] inputBytes = Encoding.ASCII.GetBytes(input);
+                byte[] hashBytes = md5.ComputeHash(inputBytes);
+                for (int i = 0; i < hashBytes.Length; i++)
                 {
-                    sb.Append(ret[i].ToString("X2"));
+                    sb.Append(hashBytes[i].ToString("X2"));
                 }
             }
 
@@ -408,8 +408,8 @@ namespace IxneVia.Client.CrashHandler
                                     {
                                         var resultJson = streamReader.ReadToEnd();
                                         mLog.DebugFormat("Received result json: {0}", resultJson);
-                                        dtoLogFilesResponse response2 = dtoLogFilesResponse.GetFromJson(resultJson);
-                                        return response2.CooldownInSec;
+                                        dtoLogFilesResponse logFilesResponse = dtoLogFilesResponse.GetFromJson(resultJson);
+                                        return logFilesResponse.CooldownInSec;
                                     }
 
                                 default:
