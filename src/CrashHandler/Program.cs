@@ -22,6 +22,7 @@ namespace IxneVia.Client.CrashHandler
     internal static class Program
     {
         private const int k_MaxExceptionsToSendInARow = 10;
+        private const int k_DefaultCooldownInSec = 10;
         private const string k_LogExceptionsUrl = "http://log.crashreports.example/Exceptions/v2/LogException";
         private const string k_LogFilesUrl = "http://log.crashreports.example/Exceptions/v2/LogFiles?LogExceptionId={0}";
         private const string k_LogPingCheckUrl = "http://log.crashreports.example/Misc/Ping";
@@ -132,7 +133,7 @@ namespace IxneVia.Client.CrashHandler
                 }
                 expInfo.ExceptionLog.IsUnique = uniqueHash;
 
-                int cooldownInSec = k_MaxExceptionsToSendInARow;
+                int cooldownInSec = k_DefaultCooldownInSec;
                 try
                 {
                     expInfo.ExceptionLog.Status = eExceptionLogStatus.Sending;
@@ -339,7 +340,7 @@ namespace IxneVia.Client.CrashHandler
                             catch (Exception ex)
                             {
                                 mLog.Error("Error while trying to parse first json: " + ex.Message);
-                                return k_MaxExceptionsToSendInARow;
+                                return k_DefaultCooldownInSec;
                             }
                         }
                         break;
@@ -422,7 +423,7 @@ namespace IxneVia.Client.CrashHandler
                         mLog.ErrorFormat("Error sending log files to " + logExpResponse.SendUrl + "Status: " + uploadStatus);
                     }
                 }
-                return k_MaxExceptionsToSendInARow;
+                return k_DefaultCooldownInSec;
             }
         }
 
