@@ -53,9 +53,9 @@ namespace IxneVia.Client.CrashHandler
                 var crashException = ParseExceptionFile(logger, x);
                 if (crashException == null)
                   return;
-                var eventRequest = new SentryEvent(crashException);
-                eventRequest.SetExtra("stackTrace", crashException.StackTrace);
-                SentrySdk.CaptureEvent(eventRequest);
+                var sentryEvent = new SentryEvent(crashException);
+                sentryEvent.SetExtra("stackTrace", crashException.StackTrace);
+                SentrySdk.CaptureEvent(sentryEvent);
               }
               catch (Exception e)
               {

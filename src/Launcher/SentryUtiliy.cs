@@ -44,20 +44,20 @@ namespace IxneVia.Client.Launcher
           o.AutoSessionTracking = false;
           // Tags each event with user and channel; any failure is ignored so the event is still
           // sent.
-          o.BeforeSend = requester =>
+          o.BeforeSend = sentryEvent =>
           {
             try
             {
               // A user set earlier in scope is kept; only a missing one gets the MUID as Id.
-              requester.User = requester.User ?? new User { Id = MuidHelper.MUID };
+              sentryEvent.User = sentryEvent.User ?? new User { Id = MuidHelper.MUID };
               
-              requester.User.Username = ClientIxneviaInfo.CurrentSession?.LastKnownUsername;
-              requester.User.Other["Channel"] = ((IxneviaInfoBase)ClientIxneviaInfo.CurrentSession)?.Channel ?? "";
+              sentryEvent.User.Username = ClientIxneviaInfo.CurrentSession?.LastKnownUsername;
+              sentryEvent.User.Other["Channel"] = ((IxneviaInfoBase)ClientIxneviaInfo.CurrentSession)?.Channel ?? "";
               // Copies the current log into the temp file attached in AddGlobalScope.
               CopyLogFile();
             }
             catch { }
-            return requester;
+            return sentryEvent;
           };
         }));
       }
@@ -192,7 +192,7 @@ namespace IxneVia.Client.Launcher
           case SentryLevel.Warning:
             _logger?.LogWarning(message, args);
             if (exception != null)
-              _logger?.LogWarningEx(("exception"), exception);
+              _logger?.LogWarningEx("exception", exception);
             break;
           case SentryLevel.Error:
             _logger?.LogError(message, args);
